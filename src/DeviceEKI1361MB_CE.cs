@@ -265,6 +265,16 @@ namespace EKI1361MB_CE
             HandleContextMenuRedbootUpdate(sender, e);
         }
 
+        protected override void HandleContextMenuRedbootUpdate(object sender, EventArgs e)
+        {
+            m_FirmwareUpdateHandlerV2 = new FirmwareUpdateHandlerV2(this, m_FirmwareFileContent,
+                m_KernalStartAddr, m_KernalLength, m_RomfsStartAddr, m_RomfsLength);
+
+            m_FirmwareUpdateHandlerV2.OnUserConfirmed += HandleRedbootFrimwareHandlerOnUserConfirmed;
+
+            m_FirmwareUpdateHandlerV2.BeginUpdate(HandleRedbootFirmwareUpdateHandlerEndUpdate);
+        }
+
         protected override void HandleRedbootFirmwareUpdateHandlerEndUpdate(IAsyncResult ar)
         {
             m_FirmwareUpdateHandlerV2.EndUpdate(ar);
