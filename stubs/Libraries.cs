@@ -213,7 +213,8 @@ namespace EDGConfigNew
                 {
                     for (int sent = 0; sent < part.Count; sent += 1023)
                     {
-                        byte[] packet = new[] { (byte)'D' }.Concat(part.Skip(sent).Take(1023)).ToArray();
+                        byte[] packet = new[] { (byte)'D' }.Concat(
+                            new ArraySegment<byte>(part.Array, part.Offset + sent, Math.Min(1023, part.Count - sent))).ToArray();
                         if (m_Device.Exchange(socket, packet) == null)
                         {
                             return FirmwareUpdateResult.Failure;
