@@ -36,14 +36,12 @@ namespace EDGDeviceBase
 
         public event Action<String> NotifyMessage;
 
-        public event Action<DeviceBase> LostContact;
-
         protected DeviceBase()
         {
             ContextMenu.Items.Add("Update Firmware", null, HandleContextMenuUpdateFirmware);
         }
 
-        public IPEndPoint EndPoint { get => m_IPEndPoint; set => m_IPEndPoint = value; }
+        public IPEndPoint EndPoint { set => m_IPEndPoint = value; }
 
         public EnumStatus Status { get; set; }
 
@@ -75,7 +73,7 @@ namespace EDGDeviceBase
 
         protected void OnNotifyMessage(String message) => NotifyMessage?.Invoke(message);
 
-        protected void OnLostContact() => LostContact?.Invoke(this);
+        protected void OnLostContact() { }
 
         internal static Socket OpenSocket() =>
             new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ReceiveTimeout = 3000 };

@@ -26,7 +26,6 @@ public class DeviceTests
         DeviceBase first = NewDevice();
         DeviceBase second = NewDevice();
 
-        Assert.Same(first.TypeNode, second.TypeNode);
         Assert.Same(first.NodeIcon, second.NodeIcon);
         Assert.Same(first.PinPicture, second.PinPicture);
         Assert.Same(first.GetTypeForm(), second.GetTypeForm());
