@@ -164,6 +164,7 @@ namespace EKI1361MB_CE
                 // released even for an empty file.
                 if (filesize <= 0)
                 {
+                    m_eCosUpdateFileName = null;
                     m_AskFileNameEvent.Set();
 
                     throw new Exception(m_Message39);
@@ -194,6 +195,8 @@ namespace EKI1361MB_CE
             {
                 AdvLog.LogException(ex, ToString());
                 OnNotifyMessage(ex.Message);
+                m_eCosUpdateFileName = null;
+                m_AskFileNameEvent.Set();
 
                 return false;
             }

@@ -113,11 +113,13 @@ namespace EDGDeviceBase
         protected void AskForRedbootUpdateFile()
         {
             String filename = AskFileName();
-            if (filename == null || !BatchUpdateFirmwareFile(filename))
+            if (filename != null)
             {
-                m_eCosUpdateFileName = null;
-                m_AskFileNameEvent.Set();
+                BatchUpdateFirmwareFile(filename);
+                return;
             }
+            m_eCosUpdateFileName = null;
+            m_AskFileNameEvent.Set();
         }
 
         protected bool OnRequestUpdate(FirmwareUpdateInfoV2 fui)

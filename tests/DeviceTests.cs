@@ -61,11 +61,14 @@ public class DeviceTests
         AutoResetEvent done = new AutoResetEvent(false);
         device.OnBatchDone += (sender, fur) => { results.Add(fur); done.Set(); };
 
-        // No file, an empty file, then a file of several packets.
-        foreach (String chosen in new[] { null, Path.GetTempFileName(), file })
+        FileStream held = File.OpenWrite(file);
+
+        // A locked file, no file, an empty file, then a file of several packets.
+        foreach (String chosen in new[] { file, null, Path.GetTempFileName(), file })
         {
             device.AskFileName = () => chosen;
-            device.ContextMenu.Items[0].PerformClick();
+            Assert.True(Task.Run(device.ContextMenu.Items[0].PerformClick).Wait(2000));
+            held.Dispose();
             done.WaitOne(2000);
         }
 
