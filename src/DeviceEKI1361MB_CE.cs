@@ -1,9 +1,7 @@
 using System;
 using System.IO;
-using System.Net.Sockets;
 using System.Windows.Forms;
 using System.Drawing;
-using System.Resources;
 using EDGDeviceBase;
 using EKI1361MB;
 using EDGCommon;
@@ -25,8 +23,7 @@ namespace EKI1361MB_CE
         /// <summary>
         /// Static, so every instance of this model shares one tree node.
         /// </summary>
-        private static TreeNode m_TypeNode = new TreeNode(
-           String.Format("{0}", DEVICETYPENAME));
+        private static TreeNode m_TypeNode = new TreeNode(DEVICETYPENAME);
 
         private static Bitmap m_NodeIcon;
 
@@ -134,8 +131,8 @@ namespace EKI1361MB_CE
                 m_TypeForm = new PictureBox();
                 m_TypeForm.Image = new Bitmap(GetType(), "images.EKI-1361MB-CE.jpg");
                 m_TypeForm.SizeMode = PictureBoxSizeMode.Zoom;
-                m_TypeForm.MaximumSize = new System.Drawing.Size(440, 440);
-                m_TypeForm.MinimumSize = new System.Drawing.Size(50, 50);
+                m_TypeForm.MaximumSize = new Size(440, 440);
+                m_TypeForm.MinimumSize = new Size(50, 50);
             }
 
             return m_TypeForm;
@@ -183,7 +180,7 @@ namespace EKI1361MB_CE
 
                     m_FirmwareFileContent = new byte[filesize];
 
-                    fs.Seek(0, System.IO.SeekOrigin.Begin);
+                    fs.Seek(0, SeekOrigin.Begin);
                     fs.Read(m_FirmwareFileContent, 0, (int)filesize);
                 }
 
@@ -206,11 +203,9 @@ namespace EKI1361MB_CE
 
         protected override void HandleContextMenuUpdateFirmware(object sender, EventArgs e)
         {
-            FirmwareUpdateInfoV2 fui = null;
-
             if (!TryQueryWithDirectConnect())
             {
-                System.Windows.Forms.MessageBox.Show(m_Message37);
+                MessageBox.Show(m_Message37);
 
                 return;
             }
@@ -238,7 +233,7 @@ namespace EKI1361MB_CE
                 return;
             }
 
-            fui = new FirmwareUpdateInfoV2(
+            FirmwareUpdateInfoV2 fui = new FirmwareUpdateInfoV2(
             m_IPEndPoint.Address,
             m_FirmwareMajorVersion,
             m_FirmwareMinorVersion);
