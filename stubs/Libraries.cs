@@ -84,7 +84,7 @@ namespace EDGDeviceBase
             try
             {
                 socket.SendTo(packet, m_IPEndPoint);
-                return socket.Receive(answer) == answer.Length ? BitConverter.ToUInt64(answer, 0) : (ulong?)null;
+                return socket.Receive(answer) == answer.Length ? BitConverter.ToUInt64(answer, 0) : null;
             }
             catch (SocketException)
             {
@@ -194,7 +194,7 @@ namespace EDGConfigNew
         // OnUserConfirmed comes after the callback, which still calls EndUpdate.
         public IAsyncResult BeginUpdate(AsyncCallback callback)
         {
-            Task<FirmwareUpdateResult> update = Task.Run(new Func<FirmwareUpdateResult>(Transfer));
+            Task<FirmwareUpdateResult> update = Task.Run(Transfer);
             update.ContinueWith(done =>
             {
                 callback(done);
